@@ -139,8 +139,8 @@ namespace AlraNia.EasyFolderLib
 						ds.IsValid = false;
 						continue;
 					}
-					if (!ds.ScanFolder.EndsWith("\\")) ds.ScanFolder = ds.ScanFolder + "\\";
-					if (!ds.DoneFolder.EndsWith("\\")) ds.DoneFolder = ds.DoneFolder + "\\";
+					if (!ds.ScanFolder.EndsWith(Path.DirectorySeparatorChar.ToString())) ds.ScanFolder = ds.ScanFolder + Path.DirectorySeparatorChar;
+					if (!ds.DoneFolder.EndsWith(Path.DirectorySeparatorChar.ToString())) ds.DoneFolder = ds.DoneFolder + Path.DirectorySeparatorChar;
 					if (!Directory.Exists(ds.ScanFolder))
 					{
 						try

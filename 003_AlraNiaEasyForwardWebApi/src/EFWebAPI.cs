@@ -4,9 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using Newtonsoft.Json;
-using AlraNia.SBC.DTOs;
 using System.Threading.Tasks;
-using AlraNia.SBC;
 using System.Net;
 
 namespace AlraNia.EasyForward.WebApi {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using EFWebApi;
+using static AlraNia.EasyForward.WebApi.EFWebApi;
 
 namespace AlraNia.EasyForward.WebApi
 {

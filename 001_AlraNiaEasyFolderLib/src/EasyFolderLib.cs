@@ -257,6 +257,7 @@ namespace AlraNia.EasyFolderLib
 
         private void ShutdownDUIServices()
         {
+            _appState = EasyFolderLib.AppState.STOPPED;
             DuiRequestShutdown = true;
             DuiMre.Set();
             DateTime timeout = DateTime.Now;
