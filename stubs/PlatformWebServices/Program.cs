@@ -19,9 +19,10 @@ IResult Json(object o) => Results.Content(JsonConvert.SerializeObject(o), "appli
 T Body<T>(HttpRequest req) => JsonConvert.DeserializeObject<T>(new StreamReader(req.Body).ReadToEndAsync().Result);
 Org FindOrg(string key) => data.Organizations.Find(o => string.Equals(o.soKey, key, StringComparison.OrdinalIgnoreCase));
 bool IsActive(DocTypeSeed d) => d.InactiveDate == DateTime.MinValue || d.InactiveDate > DateTime.Now;
-Item NewItem(Item item) {
+// A new work item: its file still to be uploaded, unless it is made from a file that is up already.
+Item NewItem(Item item, string statusCode = "UPLOADING") {
     item.WIKey = Guid.NewGuid().ToString();
-    item.StatusCode = "UPLOADING";
+    item.StatusCode = statusCode;
     items.Add(item);
     return item;
 }
@@ -237,8 +238,8 @@ api.MapPost("/ImageFileBreakOut", (HttpRequest req) => {
     return WithItem(dto.WIParentKey, parent => Json(dto.children.Select(child => new DocBreakOutResp {
         WIKey = NewItem(new Item {
             ParentWIKey = parent.WIKey, OrgKey = parent.OrgKey, DocTypKey = child.docType ?? parent.DocTypKey, InstanceID = parent.InstanceID,
-            FileName = parent.FileName, FileType = EFWebApi.DownloadTypes.Image, Count = child.count
-        }).WIKey,
+            FileName = parent.FileName, FileType = EFWebApi.DownloadTypes.Image, Count = child.count, Descript = parent.Descript
+        }, "UPLOADED").WIKey,
         sequenceNum = child.sequenceNum
     }).ToList()));
 });

@@ -5,8 +5,8 @@ using System.Xml.Linq;
 
 namespace EasyFolder.Tests
 {
-	// A service folder as it is installed: EasyfolderService.exe and its config (App.config, with the values given
-	// as key, value pairs), made the current folder, where AppConfig.LoadConfig looks for the service.
+	// A service folder as it is installed: the service's build output, with its config (App.config), made the current
+	// folder, where AppConfig.LoadConfig looks for the service.
 	public class ServiceFolder : IDisposable
 	{
 		public readonly string Dir = Platform.TempDir();
@@ -14,12 +14,20 @@ namespace EasyFolder.Tests
 
 		public ServiceFolder(params string[] settings)
 		{
-			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EasyfolderService.exe"), Path.Combine(Dir, "EasyfolderService.exe"));
-			XDocument config = XDocument.Load(Path.Combine(Platform.Root, "004_EasyfolderService", "App.config"));
+			foreach (string file in Directory.GetFiles(Path.Combine(Platform.Root, "004_EasyfolderService", "bin", "Debug", "net48")))
+				File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
+			Config(settings);
+			Environment.CurrentDirectory = Dir;
+		}
+
+		// Sets these appSettings (key, value pairs) in the service's config.
+		public void Config(params string[] settings)
+		{
+			string file = Path.Combine(Dir, "EasyfolderService.exe.config");
+			XDocument config = XDocument.Load(file);
 			for (int i = 0; i < settings.Length; i += 2)
 				config.Descendants("add").First(a => (string)a.Attribute("key") == settings[i]).SetAttributeValue("value", settings[i + 1]);
-			config.Save(Path.Combine(Dir, "EasyfolderService.exe.config"));
-			Environment.CurrentDirectory = Dir;
+			config.Save(file);
 		}
 
 		public void Dispose()
