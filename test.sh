@@ -3,4 +3,4 @@
 set -eu
 cd "$(dirname "$0")"
 . stubs/services.sh
-dotnet test tests/EasyFolder.Tests --no-build
+timeout 1500 dotnet test tests/EasyFolder.Tests --no-build

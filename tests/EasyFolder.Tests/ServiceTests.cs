@@ -15,7 +15,7 @@ namespace EasyFolder.Tests
 	// EasyFolderLib run as the service runs it: from a service folder with the service's config, against the stand-in and Azurite.
 	public class ServiceTests : IDisposable
 	{
-		private readonly ServiceFolder Folder = new ServiceFolder("PollInterval", "1", "VersionCheckCompatibility", "1.0.0");
+		private readonly ServiceFolder Folder = new ServiceFolder("PollInterval", "1");
 		private readonly EasyFolderLib Service = new EasyFolderLib();
 		private readonly string Today = DateTime.Now.ToString("yyyy-MM-dd");
 		private bool _running;
@@ -71,7 +71,7 @@ namespace EasyFolder.Tests
 
 		public void Dispose()
 		{
-			if (_running)
+			if (_running && !Service.GetCurrentStatus().ProgramState.StartsWith("Stopped"))	// OnStop waits for a live worker
 				Service.OnStop();
 			Folder.Dispose();
 		}
