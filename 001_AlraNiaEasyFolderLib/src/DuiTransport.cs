@@ -75,11 +75,12 @@ namespace AlraNia.EasyFolderLib
 			StringWriter sw = new StringWriter();
 			new XmlSerializer(typeof(DuiDataBlock)).Serialize(sw, Block);
 			byte[] Data = Encoding.UTF8.GetBytes(sw.ToString());
+			int Length = Math.Min(Data.Length, DuiSize - 4);
 			lock (this)
 			{
 				_view.Write(0, 0);
-				_view.WriteArray(4, Data, 0, Math.Min(Data.Length, DuiSize - 4));
-				_view.Write(0, Math.Min(Data.Length, DuiSize - 4));
+				_view.WriteArray(4, Data, 0, Length);
+				_view.Write(0, Length);
 				_view.Flush();
 			}
 		}

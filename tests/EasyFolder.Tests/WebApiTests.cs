@@ -108,11 +108,12 @@ namespace EasyFolder.Tests
 			Api.ClearDownloaded(a);
 			Assert.Equal(b, Api.Get_DownloadedWorkItems(two).Single().wiKey);
 
-			int failures = Platform.Log.Count(m => m.StartsWith("Web Services failure"));
+			Func<int> failures = () => Platform.Log.Count(m => m.StartsWith("Web Services failure"));
+			int before = failures();
 			Api.setFileException(b, "unreadable");
-			Assert.Equal(failures, Platform.Log.Count(m => m.StartsWith("Web Services failure")));
+			Assert.Equal(before, failures());
 			Api.setFileException(Guid.NewGuid().ToString(), "unknown");
-			Assert.Equal(failures + 1, Platform.Log.Count(m => m.StartsWith("Web Services failure")));
+			Assert.Equal(before + 1, failures());
 		}
 
 		[Fact]
