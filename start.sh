@@ -5,10 +5,10 @@ set -eu
 cd "$(dirname "$0")"
 . stubs/services.sh
 service="$PWD/004_EasyfolderService/bin/Debug/net48"
-echo "EasyFolder service in $service (its pid: $service/EasyfolderService.lock)"
+lock="$service/EasyfolderService.lock"
+echo "EasyFolder service in $service (its pid: $lock)"
 # A service that died leaves its lock file behind, and mono-service will not start on it: remove it when no process
 # with the pid that it holds is running.
-lock="$service/EasyfolderService.lock"
 if [ -f "$lock" ] && ! ps -p "$(cat "$lock")" > /dev/null 2>&1; then
     echo "Removing the lock file of a service that is no longer running (pid $(cat "$lock"))"
     rm -f "$lock"
