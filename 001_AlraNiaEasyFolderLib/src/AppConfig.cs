@@ -20,6 +20,8 @@ namespace AlraNia.EasyFolderLib
 		public bool ApiTrace                     = false;
 		public bool RemoveGuid                   = false;
 		public string VersionCheckCompatibility  = string.Empty; // The version of the service SO Platform will is compatible with.
+		public string UserName                   = "easy.folder";  // The web services account, from the (protectable) appSettings.
+		public string Password                   = string.Empty;
 
 		public static AppConfig LoadConfig()
 		{
@@ -69,6 +71,8 @@ namespace AlraNia.EasyFolderLib
 			GetSafeAppBool(AppSet,   ref Cfg.ApiTrace, "ApiTrace");
 			GetSafeAppBool(AppSet,   ref Cfg.RemoveGuid, "RemoveGuid");
 			GetSafeAppString(AppSet, ref Cfg.VersionCheckCompatibility, "VersionCheckCompatibility");
+			GetSafeAppString(AppSet, ref Cfg.UserName, "UserName");
+			GetSafeAppString(AppSet, ref Cfg.Password, "Password");
 			Cfg.EFServiceVersion = ServiceVersion;
 			return Cfg;
 		}

@@ -83,9 +83,6 @@ namespace AlraNia.EasyFolderLib
         public AppConfig _appCfg;
         public UserConfig _userCfg;
 
-        String _userName = "easy.folder";
-        String _passWord = "<password>";
-
         public CLockedFileList _BadFileList = new CLockedFileList();
         //
         // Constructor.
@@ -187,7 +184,7 @@ namespace AlraNia.EasyFolderLib
             //
             Logger.Write("Initializing Worker Thread.");
             this._Paused = false;
-            this._workerThread = new Thread(new ThreadStart(this.WorkerThread));
+            this._workerThread = new Thread(new ThreadStart(this.RunWorkerThread));
             this._workerThread.Start();
 
             this._appState = EasyFolderLib.AppState.RUNNING;
@@ -228,7 +225,7 @@ namespace AlraNia.EasyFolderLib
             }
 
             Thread.Sleep(100);
-            _MreWorkerWaitOnQueue = null;
+            _MreWorkerWaitOnQueue.Reset();
 
             Logger.Write("AlraNia " + "EasyFolder" + "(tm) Service stopped. " + DateTime.Now.ToString("yyyy/MM/dd"));
             Logger.Write(" ");
@@ -274,6 +271,27 @@ namespace AlraNia.EasyFolderLib
             }
         }
 
+        //
+        // The worker thread: a failure of the worker ends the thread, and the service unless it is being stopped.
+        //
+        private void RunWorkerThread()
+        {
+            try
+            {
+                WorkerThread();
+            }
+            catch (Exception ex)
+            {
+                Logger.Write("Worker thread stopped: " + ex.Message);
+                ShutdownDUIServices();
+                this._WorkerThreadAlive = false;
+                if (!_cancellationToken.IsCancellationRequested)
+                {
+                    Environment.Exit(1);
+                }
+            }
+        }
+
         private void WorkerThread()
         {
             Int32 curDay = 0;
@@ -311,7 +329,7 @@ namespace AlraNia.EasyFolderLib
             try
             {
                 _subState = SubState.CONNECTING;
-                _WebApi.UserLogin(_userName, _passWord);
+                _WebApi.UserLogin(_appCfg.UserName, _appCfg.Password);
                 _ApiStateMessage = "Logged in to Web Service.";
             }
             catch (Exception ex)
@@ -696,6 +714,8 @@ namespace AlraNia.EasyFolderLib
                         continue;
                     if (String.IsNullOrWhiteSpace(ds.DoneFolder))
                         continue;
+                    if (!Directory.Exists(ds.DoneFolder))
+                        continue;
                     foreach (String dirName in Directory.GetDirectories(ds.DoneFolder))
                     {
                         String dn = Path.GetFileName(dirName);
@@ -839,6 +859,7 @@ namespace AlraNia.EasyFolderLib
                         _FileErrors++;
                         _LoggedMsg = "Unable to move file to uploaded location. File added to BadFileList: " + item.FileName;
                         Logger.Write(_LoggedMsg);
+                        return false;
                     }
                 }
             }
@@ -848,6 +869,7 @@ namespace AlraNia.EasyFolderLib
                 _FileErrors++;
                 _LoggedMsg = "Unable to move file : " + SubFileName + e.Message;
                 Logger.Write(_LoggedMsg);
+                return false;
             }
             _LoggedMsg = "File Moved to uploaded directory : " + SubFileName;
             Logger.Write(_LoggedMsg);

@@ -105,7 +105,7 @@ namespace AlraNia.EasyForward.WebApi {
                 var rspText = CallRest(RestType.POST, USERLOGIN, body, AllowCancellation,out FailureCode);
                 if (rspText != null) {
                     rspLogin = SafeDeserialize<UserLoginRsp>(rspText);
-                    if (rspLogin != null) {
+                    if (rspLogin != null && rspLogin.data != null) {
                         break;
                     }
                     m_pfnLog(string.Format("API Login failure. json deserialize failure: {0}.",rspText), true );

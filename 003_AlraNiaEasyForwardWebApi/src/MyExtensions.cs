@@ -47,6 +47,8 @@ namespace AlraNia.EasyForward.WebApi
 				blobKey = this.blobKey,
 				docTypKey = this.docTypKey,
 				fileName = this.fileName,
+				StorModel = this.StorModel,
+				StorAccess = this.StorAccess,
 				StorCon = this.StorCon,
 				parentOrgKey = this.parentOrgKey,
 				privateKey = this.privateKey

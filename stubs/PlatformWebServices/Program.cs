@@ -35,8 +35,12 @@ IResult WithItem(string wiKey, Func<Item, IResult> action) {
 
 app.MapPost("/api/PlatformAuth/UserLogin", (HttpRequest req) => {
     var login = Body<JObject>(req);
-    if (!data.Users.Exists(u => u.Email == (string)login["email"] && u.Password == (string)login["password"])) {
+    var user = data.Users.Find(u => u.Email == (string)login["email"] && u.Password == (string)login["password"]);
+    if (user == null) {
         return Results.Unauthorized();
+    }
+    if (user.Disabled) {
+        return Json(new { error = string.Format("The account {0} is disabled.", user.Email) });
     }
     var token = Guid.NewGuid().ToString("N");
     lock (tokens) {
@@ -256,6 +260,7 @@ class PlatformData {
 }
 class User {
     public string Email, Password;
+    public bool Disabled;
 }
 class StorageInfo {
     public string StorMod, ConnectionString, Container;

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using AlraNia.EasyFolderLib;
 using AlraNia.EasyForward.WebApi;
 using Azure.Storage.Blobs;
@@ -90,9 +91,11 @@ namespace EasyFolder.Tests
 			Drop("Invoices/a.pdf", "Invoices/sub/b.pdf", "Invoices/c.tmp", "Contracts/sub/d.pdf");
 			Directory.CreateDirectory(InFolder("Done/Invoices/" + Today));
 			File.WriteAllText(InFolder("Done/Invoices/" + Today + "/a.pdf"), "taken");
+			Folder.Config("UserName", "easy.forward", "Password", "forward-2026");
 			Start(Cust("Acme", Platform.Acme, Doc("Invoices", Platform.Invoices), Doc("Contracts", Platform.Contracts, subfolders: true)));
 			Platform.WaitFor(() => Service.GetCurrentStatus().TotalFiles == 2);
 
+			Assert.Contains("userName=easy.forward,", Log());
 			Assert.Matches(@"^a-\d{14}0\.pdf$", Path.GetFileName(Directory.GetFiles(InFolder("Done/Invoices/" + Today), "a-*").Single()));
 			Assert.True(File.Exists(InFolder("Done/Contracts/" + Today + "/sub/d.pdf")));
 			Assert.True(File.Exists(InFolder("Scan/Invoices/sub/b.pdf")) && File.Exists(InFolder("Scan/Invoices/c.tmp")));
@@ -140,9 +143,15 @@ namespace EasyFolder.Tests
 		}
 
 		[Fact]
-		public void PauseHoldsNewFilesResumeSendsThemAndStopEndsTheWorker()
+		public void StopEndsTheWorkerAndAfterARestartPauseHoldsNewFilesAndResumeSendsThem()
 		{
 			Start(Cust("Acme", Platform.Acme, Doc("Invoices", Platform.Invoices)));
+			Platform.WaitFor(() => Service.GetCurrentStatus().HostState == "Connected");
+			Service.OnStop();
+			Assert.Equal("Stopped", Service.GetCurrentStatus().ProgramState);
+			Assert.Contains("Worker thread stopped.", Log());
+
+			Service.OnStart();
 			Platform.WaitFor(() => Service.GetCurrentStatus().HostState == "Connected");
 			Service.OnPause();
 			Thread.Sleep(1500);
@@ -153,21 +162,42 @@ namespace EasyFolder.Tests
 
 			Service.OnResume();
 			Platform.WaitFor(() => File.Exists(InFolder("Done/Invoices/" + Today + "/p.pdf")));
-			Service.OnStop();
-			_running = false;
-			Assert.Equal("Stopped", Service.GetCurrentStatus().ProgramState);
-			Assert.Contains("Worker thread stopped.", Log());
 		}
 
 		[Fact]
-		public void PurgeRemovesDoneDateFoldersOlderThanTheRetention()
+		public void StopWhileTheLoginIsRetriedEndsTheWorker()
+		{
+			Folder.Config("ApiPath", "http://127.0.0.1:5999/");
+			Start(Cust("Acme", Platform.Acme, Doc("Invoices", Platform.Invoices)));
+			Platform.WaitFor(() => Log().Contains("API Login failure."));
+			Assert.True(Task.Run(() => Service.OnStop()).Wait(20000));
+			_running = false;
+			Assert.Contains("Service stopped.", Log());
+		}
+
+		[Fact]
+		public void PurgeRemovesOldDoneDateFoldersPassingADoneFolderThatIsNotThere()
 		{
 			string[] folders = { DateTime.Today.AddDays(-6).ToString("yyyy-MM-dd"), DateTime.Today.AddDays(-5).ToString("yyyy-MM-dd"), "misc" };
 			foreach (string folder in folders)
 				Directory.CreateDirectory(InFolder("Done/Invoices/" + folder));
-			Start(Cust("Acme", Platform.Acme, Doc("Invoices", Platform.Invoices, retention: 5)));
+			File.WriteAllText(InFolder("Done/Contracts"), "a file where the Done folder should be");
+			Start(Cust("Acme", Platform.Acme, Doc("Contracts", Platform.Contracts, retention: 5), Doc("Invoices", Platform.Invoices, retention: 5)));
 			Platform.WaitFor(() => !Directory.Exists(InFolder("Done/Invoices/" + folders[0])));
 			Assert.True(Directory.Exists(InFolder("Done/Invoices/" + folders[1])) && Directory.Exists(InFolder("Done/Invoices/misc")));
+		}
+
+		[Fact]
+		public void AFileThatCannotBeMovedToDoneIsCountedAsAnErrorAndNotLoggedAsMoved()
+		{
+			Directory.CreateDirectory(InFolder("Done/Invoices"));
+			File.WriteAllText(InFolder("Done/Invoices/" + Today), "a file where the date folder should be");
+			Drop("Invoices/m.pdf");
+			Start(Cust("Acme", Platform.Acme, Doc("Invoices", Platform.Invoices)));
+			Platform.WaitFor(() => Service.GetCurrentStatus().TotalFiles == 1);
+			Assert.Equal(1, Service.GetCurrentStatus().FileErrors);
+			Assert.DoesNotContain("File Moved to uploaded directory", Log());
+			Assert.True(File.Exists(InFolder("Scan/Invoices/m.pdf")));
 		}
 
 		[Fact]

@@ -27,9 +27,10 @@ namespace EasyFolder.Tests
 		}
 
 		[Fact]
-		public void LoginFailsOnAWrongPasswordWithoutAutoReconnect()
+		public void LoginFailsOnAWrongPasswordOrAnErrorAnswerWithoutAutoReconnect()
 		{
 			Assert.False(Platform.Api(Platform.Url, false).UserLogin("easy.folder", "wrong"));
+			Assert.False(Platform.Api(Platform.Url, false).UserLogin("old.folder", "retired-2020"));
 		}
 
 		[Fact]
@@ -91,7 +92,10 @@ namespace EasyFolder.Tests
 		public void DownloadSideHoldsItemsForOneInstanceAndRecordsDownloads()
 		{
 			string a = Uploaded("a.pdf"), b = Uploaded("b.pdf"), inPE = Uploaded("c.pdf"), one = Guid.NewGuid().ToString(), two = Guid.NewGuid().ToString();
-			Assert.Subset(new HashSet<string>(Keys(Api.SelectItems(one, 1000))), new HashSet<string> { a, b, inPE });
+			SelectItemsRsp held = Api.SelectItems(one, 1000);
+			Assert.Subset(new HashSet<string>(Keys(held)), new HashSet<string> { a, b, inPE });
+			WorkItem copy = held.workItems[0].Copy();
+			Assert.Equal(new[] { "Azure Blob", Platform.StorageAccess, "uploads" }, new[] { copy.StorModel, copy.StorAccess, copy.StorCon });
 			Assert.DoesNotContain(a, Keys(Api.SelectItems(two, 1000)));
 			Api.ClearSelections(one);
 			Api.WorkItemInPE(inPE);
