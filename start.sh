@@ -4,7 +4,7 @@
 set -eu
 cd "$(dirname "$0")"
 . stubs/services.sh
-service="$PWD/004_EasyfolderService/bin/Debug/net48"
+service="$PWD/AlraNia.EasyfolderService/bin/Debug/net48"
 lock="$service/EasyfolderService.lock"
 echo "EasyFolder service in $service (its pid: $lock)"
 # A service that died leaves its lock file behind, and mono-service will not start on it: remove it when no process

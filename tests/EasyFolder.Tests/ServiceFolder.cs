@@ -14,7 +14,7 @@ namespace EasyFolder.Tests
 
 		public ServiceFolder(params string[] settings)
 		{
-			foreach (string file in Directory.GetFiles(Path.Combine(Platform.Root, "004_EasyfolderService", "bin", "Debug", "net48")))
+			foreach (string file in Directory.GetFiles(Path.Combine(Platform.Root, "AlraNia.EasyfolderService", "bin", "Debug", "net48")))
 				File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
 			Config(settings);
 			Environment.CurrentDirectory = Dir;
