@@ -75,7 +75,7 @@ namespace AlraNia.EasyForward.WebApi {
 
         public static string NameOfDownloadType(DownloadTypes dlType) {
             int k = (int)dlType;
-            if (k < 1 || k > 5) {
+            if (k < (int)DownloadTypes.Zip || k > (int)DownloadTypes.Unknown) {
                 return string.Format("<Invalid dlType {0}>", k);
             }
             return EFWebApi.DownloadTypeNames[k];
@@ -90,8 +90,8 @@ namespace AlraNia.EasyForward.WebApi {
         }
 
         bool doLogin(bool AllowCancellation) {
-            RestFailueType FailureCode;
-            dynamic authInfoJson = new {
+            RestFailureType FailureCode;
+            var authInfoJson = new {
                 email = m_UserName,
                 password = m_Password
             };
@@ -136,7 +136,7 @@ namespace AlraNia.EasyForward.WebApi {
 
             m_securityToken = rspLogin.data.access_token;
             m_token_type = rspLogin.data.token_type;
-            this.m_authHeaders = new System.Net.Http.Headers.AuthenticationHeaderValue(m_token_type, m_securityToken);
+            this.m_authHeaders = new AuthenticationHeaderValue(m_token_type, m_securityToken);
             m_pfnLog(string.Format("Logged in to Web Services. userName={0}, url={1}.", m_UserName, m_apiUrl));
             m_pfnSetState(OrigState);
             return true;
@@ -164,7 +164,7 @@ namespace AlraNia.EasyForward.WebApi {
             m_appName = appName;
             m_appVersion = version;
 
-            RestFailueType FailureCode;
+            RestFailureType FailureCode;
             var parameters = string.Format("appName={0}&version={1}", appName, version);
             var rspText = CallRestApps(RestType.GET, VERSIONCHECK, parameters, true, out FailureCode);
 
@@ -176,7 +176,7 @@ namespace AlraNia.EasyForward.WebApi {
         /* Clear Selections */
 
         public void ClearSelections(string centralInstance) {
-            RestFailueType FailureCode;
+            RestFailureType FailureCode;
             var dto = new ClearSelectionsDto
             {
                 InstanceID = centralInstance
@@ -190,7 +190,7 @@ namespace AlraNia.EasyForward.WebApi {
         /* select items to download */
 
         public SelectItemsRsp SelectItems(string centralInstance, int maxItems) {
-            RestFailueType FailureCode;
+            RestFailureType FailureCode;
             var parameters = string.Format("InstanceID={0}&MaxNumber={1}", centralInstance, maxItems);
 
             var jszSelect = CallRestApps(RestType.GET, SELECTITEMS, parameters, false, out FailureCode);
@@ -210,7 +210,7 @@ namespace AlraNia.EasyForward.WebApi {
 
         //WorkItem Downloaded
         public DownloadedRsp WorkItemDownloaded(string WiKey, DownloadTypes dlType, int? Count, string fileHash, string Message = null) {
-            RestFailueType FailureCode;
+            RestFailureType FailureCode;
             var dto = new DownloadedDto
             {
                 wiKey = WiKey,
@@ -237,7 +237,7 @@ namespace AlraNia.EasyForward.WebApi {
 
         //Downloaded WorkItems
         public List<DownloadedDto> Get_DownloadedWorkItems(string InstanceID) {
-            RestFailueType FailureCode;
+            RestFailureType FailureCode;
             var parameters = string.Format("InstanceID={0}", InstanceID);
             var rspText = CallRestApps(RestType.GET, DOWNLOADEDWORKITEMS, parameters, false, out FailureCode);
 
@@ -245,7 +245,7 @@ namespace AlraNia.EasyForward.WebApi {
         }
 
         public string ClearDownloaded(string wiKey) {
-            RestFailueType FailureCode;
+            RestFailureType FailureCode;
             var parameters = string.Format("wiKey={0}", wiKey);
             return CallRestApps(RestType.GET, CLEARDOWNLOADED, parameters,true,out FailureCode);
         }
@@ -256,7 +256,7 @@ namespace AlraNia.EasyForward.WebApi {
         /// </summary>
         /// <param name="ZipData"></param>
         public List<ExtractItem> ZipFileBreakout(ZipBreakoutDto ZipData) {
-            RestFailueType FailureCode;
+            RestFailureType FailureCode;
             var json = JsonConvert.SerializeObject(ZipData);
 
             var rspText = CallRestApps(RestType.POST, ZIPFILEBREAKOUT, json, false, out FailureCode);
@@ -268,8 +268,8 @@ namespace AlraNia.EasyForward.WebApi {
         /// Update Zip Upload Status
         /// </summary>
         public string UpdateZipUploadStatus(string parentWIKey) {
-            RestFailueType FailureCode;
-            dynamic zipUploadStatus = new {
+            RestFailureType FailureCode;
+            var zipUploadStatus = new {
                 ParentWIKey = parentWIKey
             };
 
@@ -281,7 +281,7 @@ namespace AlraNia.EasyForward.WebApi {
         /// Breakout an Image file
         /// </summary>
         public List<DocBreakOutResp> ImageFileBreakOut(ImageFileDocs DocData) {
-            RestFailueType FailureCode;
+            RestFailureType FailureCode;
             var json = JsonConvert.SerializeObject(DocData);
 
             var rspText = CallRestApps(RestType.POST, IMAGEFILEBREAKOUT, json, false, out FailureCode);
@@ -294,7 +294,7 @@ namespace AlraNia.EasyForward.WebApi {
         /// GetOrgDocTypes()
         /// </summary>
         public List<DocTypDTO> GetDocTypes(string orgKey) {
-            RestFailueType FailureCode;
+            RestFailureType FailureCode;
             var parameters = string.Format("soOrgKey={0}", orgKey);
             var rspText = CallRestApps(RestType.GET, GETDOCTYPES, parameters, false, out FailureCode);
             var docs = SafeDeserialize<List<DocTypDTO>>(rspText);
@@ -327,7 +327,7 @@ namespace AlraNia.EasyForward.WebApi {
         /// GetOrganizationInfo()
         /// </summary>
         public OrgInfo GetOrganizationInfo(string orgKey) {
-            RestFailueType FailureCode;
+            RestFailureType FailureCode;
             var parameters = string.Format("soOrgKey={0}", orgKey);
             var rspText = CallRestApps(RestType.GET, GETORGANIZATIONINFO, parameters, true, out FailureCode);
             var orgInfo = SafeDeserialize<OrgInfo>(rspText);
@@ -341,7 +341,7 @@ namespace AlraNia.EasyForward.WebApi {
         /// WorkItemInPE()
         /// </summary>
         public void WorkItemInPE(string WiKey) {
-            RestFailueType FailureCode;
+            RestFailureType FailureCode;
             var d = new WorkItemInPeDTO {
                 wiKey = WiKey,
             };
@@ -350,7 +350,7 @@ namespace AlraNia.EasyForward.WebApi {
         }
 
         public void setFileException(string wiKey, string description) {
-            RestFailueType FailureCode;
+            RestFailureType FailureCode;
             var dto = new DownloadedDto {
                 wiKey = wiKey,
                 description = description
@@ -369,8 +369,8 @@ namespace AlraNia.EasyForward.WebApi {
         }
 
         public BeginUploadRsp CreateUploadWorkflow(string FileName, string DocKey, string OrgKey, string Descript, string Method, DownloadTypes fileTypID) {
-            RestFailueType FailureCode;
-            dynamic readyForUpload = new DocumentDTO {
+            RestFailureType FailureCode;
+            var readyForUpload = new DocumentDTO {
                 Method = Method,
                 WorkStation = Environment.MachineName,
                 UserID = Environment.UserName,
@@ -398,22 +398,22 @@ namespace AlraNia.EasyForward.WebApi {
         /// Update Upload workflow
         /// </summary>
         public bool UpdateUploadStatus(string blobKey, string WIKey, double MS) {
-            RestFailueType FailureCode;
-            dynamic readyForUpload = new DocumentDTO {
+            RestFailureType FailureCode;
+            var uploadStatus = new DocumentDTO {
                 StorageKey = blobKey,
                 WIKey = WIKey,
                 duration = Convert.ToInt32(MS),
                 StatusCode = "UPLOADED"
             };
 
-            var dJSON = JsonConvert.SerializeObject(readyForUpload);
+            var dJSON = JsonConvert.SerializeObject(uploadStatus);
             var rspText = CallRestApps(RestType.POST, UPDATEUPLOADSTATUS, dJSON, false, out FailureCode);
             if (rspText == null) return false;
             return true;
         }
 
         public List<UploadingDto> Get_UploadingWorkItems(string CustID) {
-            RestFailueType FailureCode;
+            RestFailureType FailureCode;
             var parameters = string.Format("CustGuid={0}&InstanceID={1}", CustID, m_InstanceID);
             var rspText = CallRestApps(RestType.GET, UPLOADINGWORKITEMS, parameters, false, out FailureCode);
 
@@ -421,7 +421,7 @@ namespace AlraNia.EasyForward.WebApi {
         }
 
         public List<CustDTO> GetCustomers() {
-            RestFailueType FailureCode;
+            RestFailureType FailureCode;
             var rspText = CallRestApps(RestType.GET, GETCUSTOMERS, "", false, out FailureCode);
             var custList = SafeDeserialize<List<CustDTO>>(rspText);
             if (custList == null) {
@@ -432,7 +432,7 @@ namespace AlraNia.EasyForward.WebApi {
         }
 
         public CustEmailInfoRsp GetCustEmailInfo(bool dateOnly) {
-            RestFailueType FailureCode;
+            RestFailureType FailureCode;
             var parameters = string.Format("dateOnly={0}", dateOnly);
             var rspText = CallRestApps(RestType.GET, GETCUSTEMAILINFO, parameters, false, out FailureCode);
             var rspData = SafeDeserialize<CustEmailInfoRsp>(rspText);
@@ -443,7 +443,7 @@ namespace AlraNia.EasyForward.WebApi {
             return rspData;
         }
 
-        enum RestFailueType {
+        enum RestFailureType {
             None,
             Authorization,
             Timeout,
@@ -453,7 +453,7 @@ namespace AlraNia.EasyForward.WebApi {
         }
 
         enum RestType { POST, GET, DELETE, PUT }
-        string CallRestApps(RestType restType, string Method, string Params, bool AllowCancellation, out RestFailueType FailureCode) {
+        string CallRestApps(RestType restType, string Method, string Params, bool AllowCancellation, out RestFailureType FailureCode) {
             while (true) {
 
                 if (m_ErrorState != 0) {
@@ -477,7 +477,7 @@ namespace AlraNia.EasyForward.WebApi {
                     return null;
                 }
 
-                if (FailureCode != RestFailueType.Authorization) {
+                if (FailureCode != RestFailureType.Authorization) {
                     return null;
                 }
                 if (Interlocked.Exchange(ref m_ErrorState, 1) != 1) {
@@ -498,14 +498,14 @@ namespace AlraNia.EasyForward.WebApi {
 
 
 
-        string CallRest(RestType restType, string Method, string Params, bool AllowCancellation, out RestFailueType FailureCode) {
-            FailureCode = RestFailueType.None;
+        string CallRest(RestType restType, string Method, string Params, bool AllowCancellation, out RestFailureType FailureCode) {
+            FailureCode = RestFailureType.None;
             CancellationToken Token = AllowCancellation ? m_Token : CancellationToken.None;
 
 
             using (HttpClient client = new HttpClient()) {
 
-                client.Timeout = new TimeSpan(2000000000L);
+                client.Timeout = TimeSpan.FromSeconds(200);
                 DateTime dtEntered = DateTime.Now;
                 if (m_Trace) {
                     m_pfnLog(string.Format("<APITRACE> CallTo {0}.", Method), false);
@@ -542,52 +542,52 @@ namespace AlraNia.EasyForward.WebApi {
                     }
 
 
-                    var rspPost = rspTask.Result;
+                    var rspHttp = rspTask.Result;
 
 
                     if (m_Trace) {
                         m_pfnLog(string.Format("<APITRACE> Return {0}, Success={1}, Time={2,1:N2}s",
-                            Method, rspPost.IsSuccessStatusCode,
+                            Method, rspHttp.IsSuccessStatusCode,
                             (DateTime.Now - dtEntered).TotalSeconds
                             ), false);
                     }
 
-                    if (rspPost.IsSuccessStatusCode) {
-                        return rspPost.Content.ReadAsStringAsync().Result;
+                    if (rspHttp.IsSuccessStatusCode) {
+                        return rspHttp.Content.ReadAsStringAsync().Result;
                     }
 
                     m_pfnLog(
                         string.Format("Web Services failure in {0} method {1}.  StatusCode={2}, ReasonPhrase={3}.\r\nURL={4}.\r\nParams={5}.",
-                           restType == RestType.POST ? "POST" : "GET", Method, rspPost.StatusCode, rspPost.ReasonPhrase, this.m_apiUrl, CleanForLog(Params)),
+                           restType == RestType.POST ? "POST" : "GET", Method, rspHttp.StatusCode, rspHttp.ReasonPhrase, this.m_apiUrl, CleanForLog(Params)),
                         true);
 
-                    if (rspPost.StatusCode == System.Net.HttpStatusCode.Unauthorized) {
-                        FailureCode = RestFailueType.Authorization;
+                    if (rspHttp.StatusCode == HttpStatusCode.Unauthorized) {
+                        FailureCode = RestFailureType.Authorization;
                     }
-                    else if (rspPost.StatusCode == HttpStatusCode.NotFound) {
-                        FailureCode = RestFailueType.NotFound;
+                    else if (rspHttp.StatusCode == HttpStatusCode.NotFound) {
+                        FailureCode = RestFailureType.NotFound;
                     }
                     else {
-                        FailureCode = RestFailueType.Other;
+                        FailureCode = RestFailureType.Other;
                     }
 
 
                     return null;
                 }
-                catch (TaskCanceledException ex1) {
+                catch (TaskCanceledException ex) {
                     string s = string.Format(
                                 "TaskCanceledException in {0} {1}, Message={2}, hresult={3}.\r\nURL={4}.\r\nParams={5}.",
-                                restType == RestType.POST ? "POST" : "GET", Method, ex1.Message, ex1.HResult, m_apiUrl, CleanForLog(Params));
+                                restType == RestType.POST ? "POST" : "GET", Method, ex.Message, ex.HResult, m_apiUrl, CleanForLog(Params));
                     m_pfnLog(s,true);
-                    FailureCode = RestFailueType.Cancellation;
+                    FailureCode = RestFailureType.Cancellation;
                     return null;
                 }
-                catch (System.Net.Http.HttpRequestException ex2) {
+                catch (HttpRequestException ex) {
                     string s = string.Format(
                                 "HttpRequestException in {0} {1}, Message={2}, hresult={3}.\r\nURL={4}.\r\nParams={5}.",
-                                restType == RestType.POST ? "POST" : "GET", Method, ex2.Message, ex2.HResult, m_apiUrl, CleanForLog(Params));
+                                restType == RestType.POST ? "POST" : "GET", Method, ex.Message, ex.HResult, m_apiUrl, CleanForLog(Params));
                     m_pfnLog(s, true);
-                    FailureCode = RestFailueType.Other;
+                    FailureCode = RestFailureType.Other;
 
                     return null;
                 }
@@ -597,9 +597,9 @@ namespace AlraNia.EasyForward.WebApi {
                                 "Exception in {0} {1}, Message={2}, hresult={3}.\r\nURL={4}.\r\nParams={5}.",
                                 restType == RestType.POST ? "POST" : "GET", Method, ex.Message, ex.HResult, m_apiUrl, CleanForLog(Params));
                     m_pfnLog(s, true);
-                    FailureCode = RestFailueType.Other;
+                    FailureCode = RestFailureType.Other;
                     if (ex.InnerException != null && ex.InnerException.Message != null && ex.InnerException.Message.ToUpper().Contains("CANCELED")) {
-                        FailureCode = RestFailueType.Cancellation;
+                        FailureCode = RestFailureType.Cancellation;
                     }
                     return null;
                 }
@@ -688,13 +688,13 @@ namespace AlraNia.EasyForward.WebApi {
         }
 
         private static string CleanForLog(string Param) {
-            int NuL = Param.IndexOf("\"password\"", 0, StringComparison.InvariantCultureIgnoreCase);
-            if (NuL > -1) {
-                int i2a = Param.IndexOf('"', NuL + 10);
-                if (i2a > -1) {
-                    int i3 = Param.IndexOf('"', i2a + 1);
-                    if (i3 > i2a + 1) {
-                        Param = Param.Substring(0, i2a + 1) + '*' + Param.Substring(i3);
+            int passwordKey = Param.IndexOf("\"password\"", 0, StringComparison.InvariantCultureIgnoreCase);
+            if (passwordKey > -1) {
+                int valueStart = Param.IndexOf('"', passwordKey + 10);
+                if (valueStart > -1) {
+                    int valueEnd = Param.IndexOf('"', valueStart + 1);
+                    if (valueEnd > valueStart + 1) {
+                        Param = Param.Substring(0, valueStart + 1) + '*' + Param.Substring(valueEnd);
                     }
                 }
             }
