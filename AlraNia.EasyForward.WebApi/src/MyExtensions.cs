@@ -30,7 +30,7 @@ namespace AlraNia.EasyForward.WebApi
 	public class SelectItemsRsp
 	{
 		public DateTime CacheTime;
-		public System.Collections.Generic.List<WorkItem> workItems;
+		public List<WorkItem> workItems;
 	}
 
 	public class WorkItem
@@ -40,7 +40,7 @@ namespace AlraNia.EasyForward.WebApi
 		public string parentOrgKey, privateKey;
 		public WorkItem Copy()
 		{
-			var wi = new WorkItem()
+			return new WorkItem()
 			{
 				wiKey = this.wiKey,
 				orgKey = this.orgKey,
@@ -53,7 +53,6 @@ namespace AlraNia.EasyForward.WebApi
 				parentOrgKey = this.parentOrgKey,
 				privateKey = this.privateKey
 			};
-			return wi;
 		}
 	}
 
@@ -75,7 +74,7 @@ namespace AlraNia.EasyForward.WebApi
 	public class ZipBreakoutDto
 	{
 		public string parentWIKey;
-		public System.Collections.Generic.List<ExtractItem> childItems;
+		public List<ExtractItem> childItems;
 	}
 	public class ExtractItem
 	{
@@ -152,7 +151,7 @@ namespace AlraNia.EasyForward.WebApi
 	public class ImageFileDocs
 	{
 		public string WIParentKey;
-		public System.Collections.Generic.List<docChild> children;
+		public List<docChild> children;
 	}
 	public class docChild
 	{
@@ -185,15 +184,15 @@ namespace AlraNia.EasyForward.WebApi
 	public class CustEmailInfoRsp
 	{
 		public DateTime? LastUpdate;
-		public System.Collections.Generic.List<CustEmailInfo> Customers;
+		public List<CustEmailInfo> Customers;
 	}
 
 	public class CustEmailInfo
 	{
 		public string CustKey;
 		public string  Name;
-		public System.Collections.Generic.List<string> WhiteList;
-		public System.Collections.Generic.List<DocEmailInfo> DocTypes;
+		public List<string> WhiteList;
+		public List<DocEmailInfo> DocTypes;
 	}
 	public class DocEmailInfo
 	{
