@@ -52,8 +52,8 @@ namespace AlraNia.EasyFolderLib
         private ManualResetEventSlim _MreWorkerWaitOnQueue = new ManualResetEventSlim();
         private CancellationTokenSource _cancellationTokenSource;
         private CancellationToken _cancellationToken;
-        private volatile EasyFolderLib.AppState _appState;
-        private volatile EasyFolderLib.SubState _subState;
+        private volatile AppState _appState;
+        private volatile SubState _subState;
 
         private volatile bool _VersionExpired;
         private volatile bool _Paused;
@@ -100,7 +100,7 @@ namespace AlraNia.EasyFolderLib
             //
             // Check to avoid multiple start commands.
             //
-            if (this._appState == EasyFolderLib.AppState.RUNNING)
+            if (this._appState == AppState.RUNNING)
             {
                 throw new Exception("START command ignored, service is already started.");
             }
@@ -187,7 +187,7 @@ namespace AlraNia.EasyFolderLib
             this._workerThread = new Thread(new ThreadStart(this.RunWorkerThread));
             this._workerThread.Start();
 
-            this._appState = EasyFolderLib.AppState.RUNNING;
+            this._appState = AppState.RUNNING;
             return;
         }
 
@@ -196,7 +196,7 @@ namespace AlraNia.EasyFolderLib
             //
             // Report when the service is already stopped:
             //
-            if (this._appState == EasyFolderLib.AppState.STOPPED)
+            if (this._appState == AppState.STOPPED)
             {
                 Logger.Write("STOP command received when service is already stopped.");
             }
@@ -254,7 +254,7 @@ namespace AlraNia.EasyFolderLib
 
         private void ShutdownDUIServices()
         {
-            _appState = EasyFolderLib.AppState.STOPPED;
+            _appState = AppState.STOPPED;
             DuiRequestShutdown = true;
             DuiMre.Set();
             DateTime timeout = DateTime.Now;
@@ -265,7 +265,7 @@ namespace AlraNia.EasyFolderLib
                 TimeSpan ts = DateTime.Now - timeout;
                 if (ts.TotalSeconds > 8)    // 8 - The hold message stays in the dui for 5 seconds.
                 {
-                    Logger.Write(String.Format("Timeout waiting for DUI Thread to shutdown."));
+                    Logger.Write("Timeout waiting for DUI Thread to shutdown.");
                     return;
                 }
             }
@@ -453,7 +453,7 @@ namespace AlraNia.EasyFolderLib
                                     if (iRtn == ProcessState.FOLDERFAILURE)
                                     {
                                         item.UploadAttempt++;
-                                        item.DontProcessTill = DateTime.Now + new TimeSpan(10000000 * Math.Min(60, item.UploadAttempt * 10));
+                                        item.DontProcessTill = DateTime.Now + TimeSpan.FromSeconds(Math.Min(60, item.UploadAttempt * 10));
                                         lastCheckedWorkItems.Add(item);
                                     }
                                     else if (iRtn == ProcessState.CUSTNOTALLOWED)
@@ -510,7 +510,7 @@ namespace AlraNia.EasyFolderLib
                 throw new Exception(_ApiStateMessage, ex);
             }
 
-            _appState = EasyFolderLib.AppState.STOPPED;
+            _appState = AppState.STOPPED;
             ShutdownDUIServices();
             Logger.Write("Worker thread stopped.");
 
@@ -579,8 +579,7 @@ namespace AlraNia.EasyFolderLib
                 {
                     if (dti.InactiveDate == DateTime.MinValue || dti.InactiveDate.Year < 2000 || dti.InactiveDate > DateTime.Now)
                     {
-                        DocTypDTO dti2;
-                        if (!activeDocTypes.TryGetValue(dti.soKey, out dti2))
+                        if (!activeDocTypes.ContainsKey(dti.soKey))
                         {
                             activeDocTypes.Add(dti.soKey, dti);
                         }
@@ -593,8 +592,7 @@ namespace AlraNia.EasyFolderLib
             {
                 foreach (DocSettings ds in cs.docSetList)
                 {
-                    DocTypDTO dti;
-                    if (!activeDocTypes.TryGetValue(ds.docKey, out dti))
+                    if (!activeDocTypes.ContainsKey(ds.docKey))
                     {
                         ds.Inactive = true;
                         Logger.Write(String.Format("Warning: Document type INACTIVE:  {0} ({1}).  Customer {2} ({3}).  Files will not be uploaded for this document type.", ds.docName, ds.docKey, cs.custName, cs.custKey));
@@ -670,12 +668,12 @@ namespace AlraNia.EasyFolderLib
                                 // Find file in list with the same size:
                                 //
                                 String foundFile = null;
-                                foreach (String foundFile2 in foundFiles)
+                                foreach (String candidate in foundFiles)
                                 {
-                                    FileInfo fi = new FileInfo(foundFile2);
+                                    FileInfo fi = new FileInfo(candidate);
                                     if (fi.Length == iFileSize)
                                     {
-                                        foundFile = foundFile2;
+                                        foundFile = candidate;
                                         break;
                                     }
                                 }
@@ -703,7 +701,7 @@ namespace AlraNia.EasyFolderLib
         void DoPurgeCheck()
         {
             DateTime timeNow = DateTime.Now;
-            DateTime timeNow0 = new DateTime(timeNow.Year, timeNow.Month, timeNow.Day);
+            DateTime today = new DateTime(timeNow.Year, timeNow.Month, timeNow.Day);
             foreach (CustSettings cs in _userCfg.HotFolders)
             {
                 foreach (DocSettings ds in cs.docSetList)
@@ -722,7 +720,7 @@ namespace AlraNia.EasyFolderLib
                         DateTime doneDate;
                         if (dn.Length == 10 && DateTime.TryParse(dn, out doneDate))
                         {
-                            Int32 days = (Int32)(timeNow0 - doneDate).TotalDays;
+                            Int32 days = (Int32)(today - doneDate).TotalDays;
                             if (days > ds.DoneFileRetention)
                             {
                                 Boolean success = false;
@@ -757,24 +755,22 @@ namespace AlraNia.EasyFolderLib
         {
             List<EfWorkItem> WorkList = new List<EfWorkItem>();
 
-            WorkList.Clear();
-
             foreach (CustSettings cs in _userCfg.HotFolders)
             {
                 if (cs.Suspended)
                     continue;
 
-                foreach (DocSettings Fi in cs.docSetList)
+                foreach (DocSettings ds in cs.docSetList)
                 {
                     //
                     // Get info from folders:
                     //
-                    if (Fi.Disabled || !Fi.IsValid || Fi.Inactive)
+                    if (ds.Disabled || !ds.IsValid || ds.Inactive)
                         continue;
 
                     try
                     {
-                        String[] files = Directory.GetFiles(Fi.ScanFolder, "*.*", Fi.IncludeSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+                        String[] files = Directory.GetFiles(ds.ScanFolder, "*.*", ds.IncludeSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
 
                         foreach (String fullname in files)
                         {
@@ -793,7 +789,7 @@ namespace AlraNia.EasyFolderLib
                             FileInfo fInfo = new FileInfo(fullname);
                             String uid = fInfo.soGetUniqueId();
 
-                            EfWorkItem nwi = new EfWorkItem(fullname, uid, Fi);
+                            EfWorkItem nwi = new EfWorkItem(fullname, uid, ds);
                             WorkList.Add(nwi);
                         }
                     }
@@ -801,7 +797,7 @@ namespace AlraNia.EasyFolderLib
                     {
                         Logger.Write(String.Format("Exception occurred trying to access input root folder {0}." + "\n" +
                             "          Files cannot be processed until problem resolved." + "\n" +
-                            "          Error: " + ex.Message, Fi.ScanFolder));
+                            "          Error: " + ex.Message, ds.ScanFolder));
                         _ApiStateMessage = "Fatal abort! See log file.";
                         _LoggedMsg = "Fatal abort! See log file.";
                         WorkList.Clear();
@@ -963,7 +959,7 @@ namespace AlraNia.EasyFolderLib
             //
 
             BeginUploadRsp oWorkFlowAnswers = null;
-            DateTime tm3 = DateTime.Now;
+            DateTime createStartTime = DateTime.Now;
 
             String filename = item.FileName;
             if (_appCfg.RemoveGuid)
@@ -985,7 +981,7 @@ namespace AlraNia.EasyFolderLib
                 fsIn.Close();
                 throw new Exception("Exception in CreateUploadWorkflow, Msg=" + ex.Message);
             }
-            TimeSpan CreateW_dur = DateTime.Now - tm3;
+            TimeSpan createDuration = DateTime.Now - createStartTime;
 
             if (oWorkFlowAnswers == null)
             {
@@ -1061,7 +1057,7 @@ namespace AlraNia.EasyFolderLib
             //
             // Record the total upload time:
             //
-            DateTime startTimeW = DateTime.Now;
+            DateTime statusStartTime = DateTime.Now;
             Boolean success;
             try
             {
@@ -1072,7 +1068,7 @@ namespace AlraNia.EasyFolderLib
                 throw new Exception("Exception in UpdateUploadStatus, Msg=" + ex.Message);
             }
 
-            TimeSpan SetUpDur_dur = DateTime.Now - startTimeW;
+            TimeSpan statusDuration = DateTime.Now - statusStartTime;
             if (!success)
             {
 
@@ -1086,9 +1082,9 @@ namespace AlraNia.EasyFolderLib
             TimeSpan uploadDur = DateTime.Now - startTime;
             String msg = "Uploaded:   " + item.FileName + String.Format(" (time:{0,5:N1}s. [{1,5:N1},{2,5:N1},{3,5:N1}])",
                 uploadDur.TotalSeconds,
-                CreateW_dur.TotalSeconds,
+                createDuration.TotalSeconds,
                 copyTime.TotalSeconds,
-                SetUpDur_dur.TotalSeconds);
+                statusDuration.TotalSeconds);
 
             Logger.Write(msg);
             _LoggedMsg = msg;
@@ -1122,79 +1118,76 @@ namespace AlraNia.EasyFolderLib
 
             while (!DuiRequestShutdown)
             {
-                DuiDataBlock dui2 = GetCurrentStatus();
-                DuiInf.PostDuiInfo(dui2);
+                DuiInf.PostDuiInfo(GetCurrentStatus());
                 DuiMre.Wait(4000);
                 DuiMre.Reset();
             }
 
-            DuiDataBlock dui = GetCurrentStatus();
-                DuiInf.PostDuiInfo(dui);
+            DuiInf.PostDuiInfo(GetCurrentStatus());
             Logger.Write("DUI thread is stopped.");
             DuiShutdownAck = true;
         }
         public DuiDataBlock GetCurrentStatus()
         {
-            DuiDataBlock dduib = new DuiDataBlock();
-            dduib.UpSince    = ServiceStartTime;
-            dduib.PollInterval = PollInterval;
-            dduib.ProgramState = _Paused ? "Paused" : "Running";
-            dduib.CurrentFile = _CurrentFile;
-            dduib.TotalFiles = _TotalFiles;
-            dduib.FileErrors = _FileErrors;
-            dduib.LoggedMessage = _LoggedMsg;
-            dduib.HostState = _ApiStateMessage;
+            DuiDataBlock duiBlock = new DuiDataBlock();
+            duiBlock.UpSince    = ServiceStartTime;
+            duiBlock.PollInterval = PollInterval;
+            duiBlock.ProgramState = _Paused ? "Paused" : "Running";
+            duiBlock.CurrentFile = _CurrentFile;
+            duiBlock.TotalFiles = _TotalFiles;
+            duiBlock.FileErrors = _FileErrors;
+            duiBlock.LoggedMessage = _LoggedMsg;
+            duiBlock.HostState = _ApiStateMessage;
 
-            dduib.FileStates = new List<DuiFileState>();
+            duiBlock.FileStates = new List<DuiFileState>();
             lock (DuiFileInfo)
             {
                 foreach (DuiFileState d in DuiFileInfo)
                 {
-                    DuiFileState d1 = d.GetCopy();
-                    dduib.FileStates.Add(d1);
+                    duiBlock.FileStates.Add(d.GetCopy());
                 }
             }
 
-            String xx = null;
-            String sst=null;
+            String programState = null;
+            String subStateText = null;
             switch (_appState)
             {
                 case AppState.STOPPED:
-                    xx = "Stopped";
+                    programState = "Stopped";
                     if (_VersionExpired)
-                        xx += " - Version Expired";
-                    dduib.UpSince = DateTime.MinValue;
-                    dduib.LastUpdate = DateTime.MinValue;
+                        programState += " - Version Expired";
+                    duiBlock.UpSince = DateTime.MinValue;
+                    duiBlock.LastUpdate = DateTime.MinValue;
                     break;
                 case AppState.RUNNING:
                     if (_Paused)
                     {
-                        xx = "Paused";
+                        programState = "Paused";
                     }
                     else
                     {
                         switch (_subState)
                         {
-                            case SubState.CONNECTING: sst = "Connecting..."; break;
-                            case SubState.IDLE: sst = "Idle"; break;
-                            case SubState.POLLING: sst = "Polling..."; break;
-                            case SubState.UPLOADING: sst = "Uploading..."; break;
+                            case SubState.CONNECTING: subStateText = "Connecting..."; break;
+                            case SubState.IDLE: subStateText = "Idle"; break;
+                            case SubState.POLLING: subStateText = "Polling..."; break;
+                            case SubState.UPLOADING: subStateText = "Uploading..."; break;
                             default: break;
                         }
                         if (_cancellationToken.IsCancellationRequested)
                         {
-                            xx = "Stop Pending";
+                            programState = "Stop Pending";
                         }
                         else
                         {
-                            xx = "Running - " + sst;
+                            programState = "Running - " + subStateText;
                         }
                     }
                     break;
             }
 
-            dduib.ProgramState = xx;
-            return dduib;
+            duiBlock.ProgramState = programState;
+            return duiBlock;
         }
 
 
