@@ -55,7 +55,7 @@ namespace AlraNia.EasyFolderLib
 				// Get the version of the service to return to client
 				try
 				{
-					ServiceVersion = System.Reflection.Assembly.LoadFile(EFServicePath).GetName().Version.ToString();
+					ServiceVersion = Assembly.LoadFile(EFServicePath).GetName().Version.ToString();
 				}
 				catch (Exception)
 				{

@@ -89,10 +89,10 @@ namespace AlraNia.EasyFolderLib
 				return null;
 			}
 
-			StringWriter fs = new StringWriter();
-			ser.Serialize(fs, this);
-			fs.Close();
-			return fs.ToString();
+			StringWriter sw = new StringWriter();
+			ser.Serialize(sw, this);
+			sw.Close();
+			return sw.ToString();
 		}
 
 		public static UserConfig LoadSettings(string FileName, LogFunc pfnLogFunc)
